@@ -76,8 +76,8 @@ public static class LootModel
     {
         var weights = new[] { 22, 22, 24, 1, 16, 15, 0, 18 };
         // Weights are indexed by Prize, so BoxType values must match Prize slots; Treasury boosts
-        // the Vaults slot, and Gems gains 1 instead of 28.
-        weights[(int)(type == BoxType.Treasury ? BoxType.Vaults : type)] += type == BoxType.Gems ? 1 : 28;
+        // the Coins slot, and Gems gains 1 instead of 28.
+        weights[type == BoxType.Treasury ? (int)Prize.Coins : (int)type] += type == BoxType.Gems ? 1 : 28;
         if (treasurer) weights[(int)Prize.Currency] += 18;
         return weights;
     }

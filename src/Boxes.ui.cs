@@ -187,7 +187,7 @@ internal sealed class BoxWindow
         var art = Rect("WindowArt", r, 620, 548, 0, 0);
         windowArt = art.gameObject.AddComponent<CanvasGroup>();
         theme = BoxTheme.Resolve(mode, mod);
-        theme.Panel(art, sharp: false);
+        theme.Panel(art, tooltip: false);
         // Panel may already have added an Image. Without a sprite it is made transparent but still
         // catches raycasts, so clicks on the window do not reach what lies behind it.
         var bg = art.gameObject.GetComponent<Image>() ?? art.gameObject.AddComponent<Image>();
@@ -254,7 +254,7 @@ internal sealed class BoxWindow
         tipGroup.interactable = false;
         tipGroup.blocksRaycasts = false;
         tip.gameObject.AddComponent<RectMask2D>();
-        theme.Panel(tip, sharp: true);
+        theme.Panel(tip, tooltip: true);
         tipTitle = Label(tip, 402, 36, 0, 53, 20, BoxTheme.Role.TipTitle, TextAlignmentOptions.MidlineLeft);
         tipBody = Label(tip, 402, 104, 0, -21, 16, BoxTheme.Role.TipBody, TextAlignmentOptions.TopLeft);
         tipBody.enableAutoSizing = true;
@@ -519,7 +519,7 @@ internal sealed class BoxWindow
         button.targetGraphic = image;
         theme.Button(button, primary);
         label = Label(r, w - 12, h, 0, 0, 16,
-            primary ? BoxTheme.Role.SolidButton : BoxTheme.Role.SecondaryButton);
+            primary ? BoxTheme.Role.Primary : BoxTheme.Role.Button);
         label.text = caption;
         label.enableAutoSizing = true;
         label.fontSizeMin = 12f;

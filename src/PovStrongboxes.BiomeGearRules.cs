@@ -1,8 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using PovStrongboxes.PassiveTree;
-using PovStrongboxes.PassiveTree.Loot;
+using PassiveTree;
+using PassiveTree.Loot;
 using UnityEngine;
 
 namespace PovStrongboxes

@@ -92,7 +92,7 @@ public static partial class Rules
 
     public static bool Accepts(Encounter e, Rune rune, int guardianRoom = MaxGuardians)
     {
-        if (e is null || e.Phase != Phase.Ready) return false;
+        if (e is null || e.Phase != Phase.Sealed) return false;
         // An unidentified box only takes Insight. Every other rune waits until its affixes are
         // known.
         if (!e.Identified) return rune == Rune.Insight;
@@ -205,7 +205,7 @@ public static partial class Rules
     public static Plan Activate(Encounter e, int min, int max, int cap, float quantity, float rarity,
         Func<string, float> effect, bool finalAvailable, IReadOnlyList<int> baseWeights = null, WaveSetup? setup = null)
     {
-        if (e is null || e.Phase != Phase.Ready) return null;
+        if (e is null || e.Phase != Phase.Sealed) return null;
         // A fixed seed per box makes activation repeatable.
         var random = new Random(Seed(e.Seed, 0, 19));
         bool final = finalAvailable && e.Grade == Grade.Rare;
@@ -237,7 +237,7 @@ public static partial class Rules
 
     public static Encounter Begin(Encounter current, Plan plan, long opener, string[] guardians)
     {
-        if (current is null || current.Phase != Phase.Ready || plan is null || guardians.Length == 0 ||
+        if (current is null || current.Phase != Phase.Sealed || plan is null || guardians.Length == 0 ||
             guardians.Any(string.IsNullOrEmpty) || guardians.Distinct().Count() != guardians.Length) return null;
         // Encoded copy, so a rejected start cannot touch current.
         var next = Encounter.Decode(current.Encode());

@@ -12,7 +12,7 @@ namespace PovStrongboxes
     /// </summary>
     internal static class StrongboxAtlas
     {
-        internal const string Id = "daltevio.strongboxes";
+        internal const string Id = "povmodding.strongboxes";
         internal const string ProfilePoints = "povstrongboxes.points";
         /// <summary>
         /// Point cap for the branch: 9 challenges at 2 points each.
@@ -77,7 +77,7 @@ namespace PovStrongboxes
         /// <summary>
         /// Returns a comma-separated list of taken node ids. With test points active outside a
         /// diagnostic site, the real nodes are reported instead. Their ids have the cluster Id plus
-        /// one separator character stripped, so "daltevio.strongboxes.s1" becomes "s1".
+        /// one separator character stripped, so "povmodding.strongboxes/s1" becomes "s1".
         /// </summary>
         internal static string Selection(string site = null)
         {

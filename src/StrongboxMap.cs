@@ -120,7 +120,7 @@ namespace PovStrongboxes
 
             Vector3 center = player.transform.position;
             // The literal must match StrongboxAtlas.Id.
-            float radius = Rules.DiscoveryRadius(Atlas.Effect("daltevio.strongboxes", "search"));
+            float radius = Rules.DiscoveryRadius(Atlas.Effect("povmodding.strongboxes", "search"));
             foreach (StrongboxObject box in Boxes.Loaded)
             {
                 if (box == null || box.Data == null || box.VisualState == null)
@@ -132,7 +132,7 @@ namespace PovStrongboxes
                     Remember(site, box.transform.position);
             }
 
-            bool scouting = Atlas.Effect("daltevio.strongboxes", "scout") > 0f;
+            bool scouting = Atlas.Effect("povmodding.strongboxes", "scout") > 0f;
             // A scout request is sent every tick while the effect is active. Replies keep scouts
             // alive for only 4 seconds each, because Accept resets scoutingUntil.
             if (scouting)
