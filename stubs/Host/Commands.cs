@@ -197,7 +197,8 @@ namespace StandIn
         private string Scene(float range)
         {
             var text = new StringBuilder();
-            foreach (GameObject root in PlayerLoop.Objects.Where(g => g.transform.parent == null && g.GetComponent<RectTransform>() == null
+            foreach (GameObject root in PlayerLoop.Objects.Where(g => g.transform.parent == null && g.activeSelf && g.GetComponent<RectTransform>() == null
+                && (g.GetComponentsInChildren<Renderer>(true).Length > 0 || g.GetComponentsInChildren<Light>(true).Length > 0 || g.GetComponentsInChildren<Collider>(true).Length > 0)
                 && Vector3.Distance(g.transform.position, Player.transform.position) <= range).OrderBy(g => Vector3.Distance(g.transform.position, Player.transform.position)))
                 Describe(root.transform, 0, text);
             return text.ToString().TrimEnd();

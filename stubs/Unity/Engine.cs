@@ -127,7 +127,7 @@ internal static class Serialized
     }
 
     // The serialized fields of a type, bases first, in declaration order: public or
-    // [SerializeField], not [NonSerialized], static or readonly. The engine's own types keep
+    // [SerializeField], never [NonSerialized], static or readonly. The engine's own types keep
     // their data in private fields, which all count unless [NonSerialized].
     internal static FieldInfo[] Fields(Type type)
     {
