@@ -61,7 +61,7 @@ namespace StandIn
 
         private string Use()
         {
-            if (!(Nearest<Interactable>(3f) is Interactable target)) return "Nothing to use within reach.";
+            if (!(Nearest<Interactable>(5f) is Interactable target)) return "Nothing to use within reach.";
             bool used = target.Interact(Player, false, false);
             Frame();
             return used ? "Used." : "Nothing happens.";
@@ -88,7 +88,7 @@ namespace StandIn
             foreach (Button button in Buttons(root)) text.Append('[').Append(Label(button)).Append(']').Append(button.interactable ? "" : " (disabled)").Append('\n');
             Transform tip = Children(root.transform).FirstOrDefault(t => t.name == "RuneTooltip");
             if (tip != null && tip.gameObject.activeSelf)
-                text.Append("Tooltip: ").Append(string.Join(" / ", tip.GetComponentsInChildren<TextMeshProUGUI>(false).Select(t => t.text))).Append('\n');
+                text.Append("Tooltip: ").Append(string.Join(" / ", tip.GetComponentsInChildren<TextMeshProUGUI>(false).Select(t => t.text.Replace("\n\n", " ").Replace("\n", " ")))).Append('\n');
             return text.ToString().TrimEnd();
         }
 

@@ -68,6 +68,7 @@ namespace StandIn
                     m_icons = new[] { Sprite.Create(new Texture2D(32, 32) { name = item.Name }, new Rect(0, 0, 32, 32), Vector2.one * 0.5f) }
                 };
                 Localization.instance.AddWord("item_" + item.Name.ToLowerInvariant(), item.Name);
+                Localization.instance.AddWord("item_" + item.Name.ToLowerInvariant() + "_description", item.Type + " of the " + item.Biome + ".");
                 prefab.AddComponent<Rigidbody>();
                 prefab.AddComponent<BoxCollider>().size = Vector3.one * 0.4f;
                 db.m_items.Add(prefab);

@@ -124,7 +124,7 @@ public sealed class Player : Humanoid
     }
 }
 
-/// <summary>A creature's brain: it turns to its target when alerted and walks up to it.</summary>
+/// <summary>A creature's brain: when alerted it walks to where it last sensed its target.</summary>
 public sealed class MonsterAI : MonoBehaviour
 {
     public float m_speed = 4f;
@@ -140,8 +140,9 @@ public sealed class MonsterAI : MonoBehaviour
     public bool UpdateAI(float dt)
     {
         m_timeSinceSensedTargetCreature += dt;
-        if (m_targetCreature == null || !m_alerted || GetComponent<Character>()?.IsDead() == true) return false;
-        Vector3 to = m_targetCreature.transform.position - transform.position;
+        if (m_targetCreature != null) m_lastKnownTargetPos = m_targetCreature.transform.position;
+        if (!m_alerted || m_beenAtLastPos || GetComponent<Character>()?.IsDead() == true) return false;
+        Vector3 to = m_lastKnownTargetPos - transform.position;
         to.y = 0f;
         if (to.magnitude > 2f) transform.position += to.normalized * Mathf.Min(m_speed * dt, to.magnitude - 2f);
         else m_beenAtLastPos = true;

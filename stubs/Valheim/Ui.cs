@@ -177,7 +177,7 @@ public sealed class Tutorial : MonoBehaviour
     private void Awake() => instance = this;
 }
 
-/// <summary>Hugin and Munin: a raven lands at a guide point, says its text once the player is near, and leaves once the text is read.</summary>
+/// <summary>Hugin and Munin: a raven lands at a guide point, says its text, and leaves once the player has stood near it long enough to read it.</summary>
 public sealed class Raven : MonoBehaviour
 {
     [Serializable]
@@ -192,8 +192,10 @@ public sealed class Raven : MonoBehaviour
     private static Raven m_instance;
     public bool m_isMunin;
     public float m_spawnDistance = 15f, m_enemyCheckDistance = 10f, m_readDistance = 5f;
+    public float m_readSeconds = 3f;
     private RavenText m_currentText;
     private bool spoken;
+    private float read;
 
     internal static bool Busy => m_instance != null;
 
@@ -215,7 +217,7 @@ public sealed class Raven : MonoBehaviour
             spoken = true;
             System.Console.WriteLine("[Hugin] " + m_currentText.m_topic + ": " + m_currentText.m_text);
         }
-        if (Vector3.Distance(player.transform.position, transform.position) <= m_readDistance)
+        if (Vector3.Distance(player.transform.position, transform.position) <= m_readDistance && (read += Time.deltaTime) >= m_readSeconds)
         {
             player.SetSeenTutorial(m_currentText.m_key);
             m_currentText = null;
