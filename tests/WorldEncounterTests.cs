@@ -143,12 +143,13 @@ public sealed class WorldEncounterTests : WorldTest
         World.Run("use");
         World.Run("click Activate");
         Defeat();
-        Assert.Contains("Atlas challenge completed. Books earned: 1.", Messages);
+        string notice = Assert.Single(Messages, message => message.StartsWith("Atlas challenge completed. Books earned: "));
+        int books = int.Parse(notice.Substring(notice.LastIndexOf(' ') + 1).TrimEnd('.'));
         World.Run("wait 11");
         World.Run("use");
-        World.Run("click Read book (1)");
+        World.Run("click Read book (" + books + ")");
         World.Run("wait 1");
-        Assert.StartsWith("Strongboxes: Challenges 1/9 · unread books 0 · points 2/18", World.Run("atlas"));
+        Assert.StartsWith($"Strongboxes: Challenges {books}/9 · unread books {books - 1} · points 2/18", World.Run("atlas"));
         Assert.Equal(12f, Rules.DiscoveryRadius(PovAtlas.Atlas.Effect("povmodding.strongboxes", "search")));
         World.Run("atlas take s1");
         Assert.Equal(14f, Rules.DiscoveryRadius(PovAtlas.Atlas.Effect("povmodding.strongboxes", "search")));

@@ -78,7 +78,7 @@ public sealed class WorldEventTests : WorldTest
         Assert.Equal(BoxWindow.KindName(State), lines[0]);
         Assert.EndsWith("Atlas 0/18", lines[1]);
         Assert.Contains("Modifiers are hidden. Insight reveals them before activation.", lines);
-        Assert.Equal(8, lines.Count(line => line.StartsWith("Rune ")));
+        Assert.Equal(8, lines.Count(line => System.Text.RegularExpressions.Regex.IsMatch(line, "^Rune [0-7]: ")));
         Assert.Equal(new[] { "[Close]", "[Activate]" }, lines.Where(line => line.StartsWith("[")));
         Assert.Equal("Tooltip: PT_RuneOfInsight / Misc of the Meadows. Applies to this strongbox. None in your inventory.", World.Run("hover 7"));
         World.Run("key escape");
