@@ -77,13 +77,16 @@ public sealed class WorldEncounterTests : WorldTest
     }
 
     [Fact]
-    public void GuardiansFightDropNothingAndFollowingWavesEndInReady()
+    public void GuardiansFightDropNothingKeepTheirDifficultyAndFollowingWavesEndInReady()
     {
         StartTest(QuickWaves);
         Activate("rare");
+        World.Run("peer Ally 0 1");
         Character guardian = Guardians[0];
         Assert.Same(World.Player, guardian.GetComponent<MonsterAI>().GetTargetCreature());
-        Assert.True(guardian.GetComponent<ZNetView>().GetZDO().GetBool("povs.guardian.fixed-difficulty"));
+        float health = guardian.GetHealth();
+        Strike(guardian, 10f);
+        Assert.Equal(health - 10f, guardian.GetHealth(), 3);
         World.Run("hit 100000");
         World.Run("wait 1");
         Assert.Contains(World.Player.GetPlayerID(), State.Participants);
@@ -95,10 +98,19 @@ public sealed class WorldEncounterTests : WorldTest
         Defeat();
         Assert.Equal(Phase.Ready, State.Phase);
         Assert.Contains("All guardians defeated. Loot is ready to collect.", Messages);
-        UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Greyling"), World.Player.transform.position + Vector3.forward, Quaternion.identity);
+        Character greyling = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Greyling"), World.Player.transform.position + Vector3.forward, Quaternion.identity).GetComponent<Character>();
+        Strike(greyling, 13f);
+        Assert.Equal(20f - 10f, greyling.GetHealth(), 3);
         World.Run("hit 100000");
         Assert.Equal(1, CraftQuestItemAdapters.Kills);
         Assert.StartsWith("Resin x1", World.Run("items"));
+    }
+
+    private void Strike(Character target, float damage)
+    {
+        var hit = new HitData { m_damage = damage };
+        hit.SetAttacker(World.Player);
+        target.Damage(hit);
     }
 
     [Fact]

@@ -82,10 +82,10 @@ namespace StandIn
                 if (!child.gameObject.activeInHierarchy) continue;
                 if (child.name == "Text" && child.parent == root.transform) text.Append(child.GetComponent<TextMeshProUGUI>().text).Append('\n');
             }
-            var slots = Slots(root);
+            var slots = Slots();
             for (int i = 0; i < slots.Length; i++)
                 text.Append("Rune ").Append(i).Append(": ").Append(Label(slots[i])).Append(slots[i].interactable ? "" : " (unusable)").Append('\n');
-            foreach (Button button in Buttons(root)) text.Append('[').Append(Label(button)).Append(']').Append(button.interactable ? "" : " (disabled)").Append('\n');
+            foreach (Button button in Buttons()) text.Append('[').Append(Label(button)).Append(']').Append(button.interactable ? "" : " (disabled)").Append('\n');
             Transform tip = Children(root.transform).FirstOrDefault(t => t.name == "RuneTooltip");
             if (tip != null && tip.gameObject.activeSelf)
                 text.Append("Tooltip: ").Append(string.Join(" / ", tip.GetComponentsInChildren<TextMeshProUGUI>(false).Select(t => t.text.Replace("\n\n", " ").Replace("\n", " ")))).Append('\n');
@@ -97,14 +97,16 @@ namespace StandIn
             for (int i = 0; i < parent.childCount; i++) yield return parent.GetChild(i);
         }
 
-        private static Button[] Slots(GameObject root) => Children(root.transform).Where(t => t.name == "RuneCell").Select(t => t.GetComponent<Button>()).ToArray();
-        private static Button[] Buttons(GameObject root) => Children(root.transform).Where(t => t.name == "Button" && t.gameObject.activeSelf).Select(t => t.GetComponent<Button>()).ToArray();
+        /// <summary>The open window's controls of one kind; none without a window.</summary>
+        private static Button[] Controls(string name) => WindowRoot is GameObject root
+            ? Children(root.transform).Where(t => t.name == name && t.gameObject.activeSelf).Select(t => t.GetComponent<Button>()).ToArray() : Array.Empty<Button>();
+        private static Button[] Slots() => Controls("RuneCell");
+        private static Button[] Buttons() => Controls("Button");
 
         private string Click(string caption)
         {
-            GameObject root = WindowRoot;
-            Button button = root == null ? null : Buttons(root).FirstOrDefault(b => string.Equals(Label(b), caption, StringComparison.OrdinalIgnoreCase))
-                ?? Buttons(root).FirstOrDefault(b => Label(b).StartsWith(caption, StringComparison.OrdinalIgnoreCase));
+            Button button = Buttons().FirstOrDefault(b => string.Equals(Label(b), caption, StringComparison.OrdinalIgnoreCase))
+                ?? Buttons().FirstOrDefault(b => Label(b).StartsWith(caption, StringComparison.OrdinalIgnoreCase));
             if (button == null) return "No button " + caption + ".";
             if (!button.interactable) return "The button " + Label(button) + " is disabled.";
             button.onClick.Invoke();
@@ -114,8 +116,7 @@ namespace StandIn
 
         private string Rune(int index)
         {
-            GameObject root = WindowRoot;
-            Button[] slots = root == null ? Array.Empty<Button>() : Slots(root);
+            Button[] slots = Slots();
             if (index < 0 || index >= slots.Length) return "No rune slot " + index + ".";
             if (!slots[index].interactable) return "Rune slot " + index + " is unusable.";
             slots[index].onClick.Invoke();
@@ -125,8 +126,7 @@ namespace StandIn
 
         private string Hover(int index)
         {
-            GameObject root = WindowRoot;
-            Button[] slots = root == null ? Array.Empty<Button>() : Slots(root);
+            Button[] slots = Slots();
             if (index < 0 || index >= slots.Length) return "No rune slot " + index + ".";
             foreach (Button slot in slots) foreach (var exit in slot.gameObject.GetComponents<IPointerExitHandler>()) exit.OnPointerExit(new PointerEventData(null));
             foreach (var enter in slots[index].gameObject.GetComponents<IPointerEnterHandler>()) enter.OnPointerEnter(new PointerEventData(null));
@@ -137,7 +137,6 @@ namespace StandIn
         private string ConsoleCommand(string text)
         {
             Console console = Console.instance;
-            int before = console.m_output.Count;
             console.m_visible = true;
             console.TryRunCommand(text);
             console.m_visible = false;
