@@ -8,7 +8,6 @@ namespace UnityEngine;
 public static class Mathf
 {
     public const float PI = (float)Math.PI, Deg2Rad = PI / 180f, Rad2Deg = 180f / PI;
-    public const float Infinity = float.PositiveInfinity, Epsilon = float.Epsilon;
     public static float Sin(float f) => (float)Math.Sin(f);
     public static float Cos(float f) => (float)Math.Cos(f);
     public static float Sqrt(float f) => (float)Math.Sqrt(f);
@@ -27,9 +26,6 @@ public static class Mathf
     public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
     public static int CeilToInt(float f) => (int)Math.Ceiling(f);
     public static int FloorToInt(float f) => (int)Math.Floor(f);
-    public static int RoundToInt(float f) => (int)Math.Round(f);
-    public static bool Approximately(float a, float b) =>
-        Math.Abs(b - a) < Math.Max(1e-6f * Math.Max(Math.Abs(a), Math.Abs(b)), Epsilon * 8f);
 }
 
 [Serializable]
@@ -235,11 +231,9 @@ public struct Color
     public Color(float r, float g, float b, float a) { this.r = r; this.g = g; this.b = b; this.a = a; }
     public Color(float r, float g, float b) : this(r, g, b, 1f) { }
     public static Color white => new(1f, 1f, 1f);
-    public static Color black => new(0f, 0f, 0f);
     public static Color clear => new(0f, 0f, 0f, 0f);
     public static Color red => new(1f, 0f, 0f);
     public static Color yellow => new(1f, 0.92156863f, 0.015686275f);
-    public static Color gray => new(0.5f, 0.5f, 0.5f);
     public static Color Lerp(Color x, Color y, float t)
     {
         t = Mathf.Clamp01(t);

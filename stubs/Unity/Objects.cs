@@ -307,7 +307,6 @@ public class Transform : Component
         var local = Quaternion.Inverse(localRotation) * ((parentT is null ? point : parentT.InverseTransformPoint(point)) - localPosition);
         return Divide(local, localScale);
     }
-    public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
 
     private static float Divide(float a, float b) => b == 0f ? 0f : a / b;
     private static Vector3 Divide(Vector3 a, Vector3 b) => new Vector3(Divide(a.x, b.x), Divide(a.y, b.y), Divide(a.z, b.z));

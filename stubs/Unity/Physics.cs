@@ -42,7 +42,6 @@ public class Rigidbody : Component
     public bool detectCollisions { get; set; } = true;
     public float mass { get; set; } = 1f;
     public Vector3 velocity { get => speed; set { speed = value; sleeping = false; } }
-    public Vector3 linearVelocity { get => velocity; set => velocity = value; }
     public void WakeUp() => sleeping = false;
 
     public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force)

@@ -12,8 +12,6 @@ namespace UnityEngine.Events
     {
         [NonSerialized] private List<UnityAction> listeners = new();
         public void AddListener(UnityAction call) => listeners.Add(call);
-        public void RemoveListener(UnityAction call) => listeners.Remove(call);
-        public void RemoveAllListeners() => listeners.Clear();
         public void Invoke()
         {
             foreach (var call in listeners.ToArray()) call();
@@ -60,7 +58,7 @@ namespace UnityEngine.UI
     [Serializable]
     public struct SpriteState
     {
-        public Sprite highlightedSprite, pressedSprite, selectedSprite, disabledSprite;
+        public Sprite highlightedSprite, pressedSprite, selectedSprite;
     }
 
     public class Selectable : Behaviour

@@ -41,7 +41,6 @@ public class Character : MonoBehaviour
     public bool IsBoss() => m_boss;
     public float GetHealth() => Data?.GetFloat(ZDOVars.s_health, m_health) ?? m_health;
     public void SetHealth(float health) => Data?.Set(ZDOVars.s_health, health);
-    public float GetMaxHealth() => Data?.GetFloat("max_health", m_health) ?? m_health;
     public void SetMaxHealth(float health) { Data?.Set("max_health", health); SetHealth(health); }
     public virtual bool IsDead() => GetHealth() <= 0f;
 
@@ -158,7 +157,7 @@ public sealed class MonsterAI : MonoBehaviour
 public sealed class CharacterDrop : MonoBehaviour
 {
     [Serializable]
-    public class Drop { public GameObject m_prefab; public int m_amountMin = 1, m_amountMax = 1; }
+    public class Drop { public GameObject m_prefab; public int m_amountMax = 1; }
     public List<Drop> m_drops = new();
 
     [MethodImpl(MethodImplOptions.NoInlining)]

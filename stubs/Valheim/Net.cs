@@ -31,7 +31,6 @@ public readonly struct ZDOID : IEquatable<ZDOID>
     public ZDOID(long userID, uint id) { UserID = userID; ID = id; }
     public long UserID { get; }
     public uint ID { get; }
-    public bool IsNone() => UserID == 0 && ID == 0;
     public bool Equals(ZDOID other) => UserID == other.UserID && ID == other.ID;
     public override bool Equals(object obj) => obj is ZDOID other && Equals(other);
     public override int GetHashCode() => HashCode.Combine(UserID, ID);
@@ -226,7 +225,6 @@ public sealed class ZPackage
     public int ReadInt() => reader.ReadInt32();
     public long ReadLong() => reader.ReadInt64();
     public float ReadSingle() => reader.ReadSingle();
-    public bool ReadBool() => reader.ReadBoolean();
     public Vector3 ReadVector3() => new Vector3(reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle());
     public byte[] GetArray() => stream.ToArray();
     public string GetBase64() => Convert.ToBase64String(GetArray());
@@ -307,7 +305,6 @@ public sealed class ZNetView : MonoBehaviour
     }
 
     public ZDO GetZDO() => m_zdo != null && m_zdo.Destroyed ? null : m_zdo;
-    public bool IsValid() => GetZDO() != null;
     public bool IsOwner() => GetZDO()?.IsOwner() == true;
     public void SetLocalScale(Vector3 scale)
     {

@@ -46,7 +46,7 @@ public sealed class WorldGenerator
 
 public sealed class ZoneSystem : MonoBehaviour
 {
-    public sealed class ZoneLocation { public string m_prefabName = ""; public float m_exteriorRadius = 10f; }
+    public sealed class ZoneLocation { public float m_exteriorRadius = 10f; }
     public struct LocationInstance { public ZoneLocation m_location; public Vector3 m_position; }
 
     public static ZoneSystem instance;
