@@ -37,7 +37,8 @@ namespace StandIn
                 case "click": text = Click(rest); break;
                 case "rune": text = Rune(int.Parse(words[1], CultureInfo.InvariantCulture)); break;
                 case "hover": text = Hover(int.Parse(words[1], CultureInfo.InvariantCulture)); break;
-                case "key": ZInput.Pressed.Add(KeyCode.Escape); Frame(); text = "Escape pressed." + (Menu.IsVisible() ? " Pause menu open." : ""); break;
+                case "key" when words.Length > 1 && words[1].Equals("escape", StringComparison.OrdinalIgnoreCase):
+                    ZInput.Pressed.Add(KeyCode.Escape); Frame(); text = "Escape pressed." + (Menu.IsVisible() ? " Pause menu open." : ""); break;
                 case "console": text = ConsoleCommand(rest); break;
                 case "give": text = Player.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(words[1]), words.Length > 2 ? int.Parse(words[2], CultureInfo.InvariantCulture) : 1) ? "Given." : "No such item."; break;
                 case "inventory": text = string.Join("\n", Player.GetInventory().GetAllItems().Select(i => i.m_dropPrefab.name + " x" + i.m_stack)); break;
@@ -160,10 +161,13 @@ namespace StandIn
         }
 
         private string Items()
-            => string.Join("\n", UnityEngine.Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None)
+        {
+            string[] items = UnityEngine.Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None)
                 .Where(i => Vector3.Distance(i.transform.position, Player.transform.position) <= 30f)
                 .Select(i => ZNetView.GetPrefabName(i.name) + " x" + i.m_itemData.m_stack + " at " + P(i.transform.position)
-                    + (i.GetComponent<Rigidbody>() is Rigidbody body && body.velocity.sqrMagnitude > 0.01f ? " moving " + P(body.velocity) : ""))) is string list && list.Length > 0 ? list : "No items nearby.";
+                    + (i.GetComponent<Rigidbody>() is Rigidbody body && body.velocity.sqrMagnitude > 0.01f ? " moving " + P(body.velocity) : "")).ToArray();
+            return items.Length > 0 ? string.Join("\n", items) : "No items nearby.";
+        }
 
         private static string Map()
         {
