@@ -181,8 +181,12 @@ namespace StandIn
             return peer;
         }
 
+        /// <summary>Moves the player and its ZDO together, as a teleport does, so the scene keeps the player loaded.</summary>
         public void MovePlayer(float x, float z)
-            => Player.transform.position = new Vector3(x, WorldGenerator.instance.GetHeight(new Vector3(x, 0f, z)), z);
+        {
+            Player.transform.position = new Vector3(x, WorldGenerator.instance.GetHeight(new Vector3(x, 0f, z)), z);
+            Player.GetComponent<ZNetView>().GetZDO().SetPosition(Player.transform.position);
+        }
 
         /// <summary>Shuts the game down and unloads everything, the plug-in with it.</summary>
         public void Quit()

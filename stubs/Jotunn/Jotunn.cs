@@ -56,8 +56,7 @@ namespace Jotunn.Managers
         {
             GameObject source = Cache.GetPrefab<GameObject>(baseName);
             if (source == null) return null;
-            GameObject clone = UnityEngine.Object.Instantiate(source);
-            clone.transform.SetParent(Container, false);
+            GameObject clone = UnityEngine.Object.Instantiate(source, Container);
             clone.name = name;
             return clone;
         }

@@ -36,18 +36,19 @@ public class Object
     public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object =>
         (T)Copy(original, (position, rotation));
     public static Object Instantiate(Object original) => Copy(original, null);
+    public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Copy(original, null, parent);
 
     // Assets (sprites, materials, textures) are copied member by member.
     internal virtual Object CopyAsset() => (Object)MemberwiseClone();
 
-    private static Object Copy(Object original, (Vector3, Quaternion)? place)
+    private static Object Copy(Object original, (Vector3, Quaternion)? place, Transform parent = null)
     {
         if (Dead(original)) throw new ArgumentException("The Object you want to instantiate is null.");
         if (original is GameObject || original is Component)
         {
             var source = original as GameObject ?? ((Component)original).go;
             var map = new Dictionary<Object, Object>(ReferenceEqualityComparer.Instance);
-            var root = CopyTree(source, null, map);
+            var root = CopyTree(source, parent, map);
             root.name = source.name + "(Clone)";
             foreach (var pair in map)
                 if (pair.Key is Component from) Serialized.CopyFields(from, pair.Value, map);
