@@ -227,7 +227,7 @@ public static partial class Rules
         var boxQuantity = quantity * (1 + Value(AffixKind.Greed) / 100f) * (1 + AtlasQuantity(effect, elite) + (final ? .35f : 0));
         var quality = LootModel.Quality[(int)e.Grade] * (1 + rating * .045f) * (1 + effect("rarity") + (effect("rare") > 0 && e.Grade == Grade.Magic && affixes.Count == 2 ? .2f : 0));
         int rewards = LootModel.Count(random, e.Grade, baseWeights, boxQuantity);
-        return new Plan { Count = sizes[0], WaveSizes = sizes, BaseWaves = waveSetup.BaseWaves, WaveDelaySeconds = waveSetup.DelaySeconds, Level = e.Level, Stars = Math.Min(4, affixes.Sum(a => a.ExtraStars) + (int)effect("stars")),
+        return new Plan { Count = sizes[0], WaveSizes = sizes, BaseWaves = Math.Min(waves, waveSetup.BaseWaves), WaveDelaySeconds = waveSetup.DelaySeconds, Level = e.Level, Stars = Math.Min(4, affixes.Sum(a => a.ExtraStars) + (int)effect("stars")),
             Life = 1 + Value(AffixKind.Vigour) / 100f + effect("life") + (final ? .5f : 0) + (gamble ? .2f : 0),
             Damage = 1 + (float)affixes.Where(a => a.Kind == AffixKind.Fury).Sum(a => a.DamagePercent) / 100f + effect("damage"),
             Modifiers = affixes.Any(a => a.Kind == AffixKind.Veteran) ? 1 : 0, Rating = rating, Rewards = rewards,

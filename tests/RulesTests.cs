@@ -165,6 +165,10 @@ public class RulesTests
         Assert.Equal((3, true), (plan.Waves, plan.Elite));
         Assert.All(plan.WaveSizes, size => Assert.InRange(size, 2, 6));
         Assert.Equal(5, Act(vanguard, setup: new WaveSetup(2, 6, 5, 5, 4)).Waves);
+        // Base waves above the cap are capped too, so the fight's record reads back.
+        var capped = Act(vanguard, setup: new WaveSetup(2, 6, 6, 5, 4));
+        Assert.Equal((5, 5), (capped.Waves, capped.BaseWaves));
+        Assert.NotNull(Encounter.Decode(Rules.Begin(vanguard, capped, 1, ["a"]).Encode()));
 
         var rare = Box(Grade.Rare, true, A(AffixKind.Veteran, 4, 1), A(AffixKind.Fury, 40, 3), A(AffixKind.Vigour, 20, 8));
         var final = Act(rare, Effects(("stars", 1)), rarity: 5f, final: true);
