@@ -113,8 +113,8 @@ internal sealed class BoxWindow
     {
         if (!inputBlocked) return;
         var player = Player.m_localPlayer;
-        // Once an activation has been sent, reach is no longer checked, so the window stays open
-        // to receive the result even if the player moves away.
+        // While an activation awaits its result, reach is not checked, so the window stays open
+        // to receive it even if the player moves away.
         if (root == null || player == null || player.IsDead() || ZNet.instance == null ||
             (!activationAttempted && !CanReach(player)))
         {
@@ -369,6 +369,8 @@ internal sealed class BoxWindow
                 : string.Join("\n", state.Affixes.Select(Describe));
         if (activation.Expire(Time.unscaledTime))
             Notify(Boxes.L("No activation response. Try again.", "Нет подтверждения активации. Повторите попытку."));
+        // An attempt ends with its result, its expiry or a failed send; reach counts again.
+        activationAttempted &= activation.Waiting;
         bool near = CanReach(Player.m_localPlayer);
         for (var i = 0; i < runes.Length; i++)
         {

@@ -265,6 +265,9 @@ public class RulesTests
         var done = Fight(1, 4, "a"); Rules.Defeat(done, "a");
         Assert.Equal((false, false, true), (Rules.Refresh(early), Rules.Refresh(Fight(1, 4, "a")), Rules.Refresh(done)));
         Assert.Equal((Phase.Ready, 3, Phase.Fighting), (done.Phase, done.Revision, early.Phase));
+        // A cleared box is no longer sealed: it cannot be fought or reshaped again.
+        Assert.Null(Rules.Begin(done, new Plan { WaveSizes = [1], Waves = 1 }, 77, ["b"]));
+        Assert.Null(Rules.Craft(done, Rune.Insight, done.Revision, () => true));
 
         Encounter stored = null;
         Assert.False(Rules.Release(done, _ => false, out var refused));
