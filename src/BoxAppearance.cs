@@ -30,16 +30,15 @@ internal sealed class BoxAppearance : MonoBehaviour
         // Without a closed-lid mesh no seal is built. strokes then stays null and LateUpdate never
         // shows a seal.
         if (lidFilter == null || lidFilter.sharedMesh == null) return;
-        var b = lidFilter.sharedMesh.bounds;
-        var c = b.center;
+        var bounds = lidFilter.sharedMesh.bounds;
         float top = float.NegativeInfinity;
         // All eight bounds corners are taken into the chest's space because the lid may be rotated
         // or scaled. The highest y is the lid top, and the seal sits 0.035 above it.
-        foreach (float x in new[] { b.min.x, b.max.x })
-        foreach (float y in new[] { b.min.y, b.max.y })
-        foreach (float z in new[] { b.min.z, b.max.z })
+        foreach (float x in new[] { bounds.min.x, bounds.max.x })
+        foreach (float y in new[] { bounds.min.y, bounds.max.y })
+        foreach (float z in new[] { bounds.min.z, bounds.max.z })
             top = Mathf.Max(top, transform.InverseTransformPoint(lidFilter.transform.TransformPoint(new Vector3(x, y, z))).y);
-        var local = transform.InverseTransformPoint(lidFilter.transform.TransformPoint(c));
+        var local = transform.InverseTransformPoint(lidFilter.transform.TransformPoint(bounds.center));
         local.y = top + 0.035f;
         seal = new GameObject("StrongboxSeal");
         seal.transform.SetParent(transform, false);
@@ -76,16 +75,16 @@ internal sealed class BoxAppearance : MonoBehaviour
 
     private LineRenderer Line(Vector3[] points, bool loop, float width)
     {
-        var buffer = new GameObject("SealStroke");
-        buffer.transform.SetParent(seal.transform, false);
-        var renderer = buffer.AddComponent<LineRenderer>();
+        var strokeObject = new GameObject("SealStroke");
+        strokeObject.transform.SetParent(seal.transform, false);
+        var renderer = strokeObject.AddComponent<LineRenderer>();
         renderer.useWorldSpace = false;
         renderer.sharedMaterial = runeMaterial;
         renderer.widthMultiplier = width;
         renderer.numCornerVertices = 2;
         renderer.alignment = LineAlignment.TransformZ;
         // Points are given in X/Y, and turning 90 degrees about X lays them flat on the lid.
-        buffer.transform.localRotation = Quaternion.Euler(90f, 0f, 0f);
+        strokeObject.transform.localRotation = Quaternion.Euler(90f, 0f, 0f);
         renderer.positionCount = points.Length;
         renderer.loop = loop;
         renderer.SetPositions(points.Select(point => new Vector3(point.x, point.z, 0f)).ToArray());

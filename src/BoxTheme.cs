@@ -42,11 +42,11 @@ internal sealed class BoxTheme
         if (mode == Skin.Inherit)
             try
             {
-                Type t = AccessTools.TypeByName("SeneaL.API.Themes");
-                string owner = t?.GetProperty("Owner")?.GetValue(null) as string;
+                Type themes = AccessTools.TypeByName("SeneaL.API.Themes");
+                string owner = themes?.GetProperty("Owner")?.GetValue(null) as string;
                 if (!string.IsNullOrEmpty(owner))
                 {
-                    BoxTheme inherited = Inherit(t, owner);
+                    BoxTheme inherited = Inherit(themes, owner);
                     mod.Trace($"Strongbox UI Inherit: visual provider {owner}.");
                     return inherited;
                 }
@@ -192,8 +192,8 @@ internal sealed class BoxTheme
         Image image = buttonControl.image;
         // Primary art applies only to action buttons and only when the theme supplies it.
         // Otherwise the plain button sprite is used.
-        Sprite pressed = action && primary != null ? primary : button, highlight = action && primaryHover != null ? primaryHover : hover;
-        Surface(image, pressed);
+        Sprite art = action && primary != null ? primary : button, highlight = action && primaryHover != null ? primaryHover : hover;
+        Surface(image, art);
         if (custom)
         {
             ColorBlock colors = buttonControl.colors;

@@ -476,9 +476,9 @@ internal sealed class BoxWindow
         return "<b>" + title + "</b> " +
                "<color=#D3A76A> [" + tier + "]</color> · " + effect;
     }
-    private static void Rule(Transform p, float y)
+    private static void Rule(Transform parent, float y)
     {
-        var line = Rect("SectionDivider", p, 500f, 1f, 0, y).gameObject.AddComponent<Image>();
+        var line = Rect("SectionDivider", parent, 500f, 1f, 0, y).gameObject.AddComponent<Image>();
         line.color = new Color(.71f, .55f, .32f, .5f);
         line.raycastTarget = false;
     }

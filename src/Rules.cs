@@ -213,7 +213,7 @@ public static partial class Rules
         var rating = affixes.Sum(a => a.Rating);
         bool gamble = effect("gambit") > 0;
         var champion = affixes.FirstOrDefault(a => a.Kind == AffixKind.Champion);
-        bool elite = e.Grade == Grade.Unique || final || champion is not null || effect("last") > 0 || affixes.Any(a => a.Kind == AffixKind.Vanguard), answers = elite && effect("eliteSpoils") > 0;
+        bool elite = e.Grade == Grade.Unique || final || champion is not null || effect("last") > 0 || affixes.Any(a => a.Kind == AffixKind.Vanguard), eliteSpoils = elite && effect("eliteSpoils") > 0;
         var waveSetup = setup ?? new WaveSetup(min, max, WaveSetup.Default(e.Grade).BaseWaves, MaxWaves, 4);
         // Vanguard adds one wave, still bounded by WaveCap.
         int waves = Math.Min(waveSetup.WaveCap, waveSetup.BaseWaves + (affixes.Any(a => a.Kind == AffixKind.Vanguard) ? 1 : 0));
@@ -232,7 +232,7 @@ public static partial class Rules
             Damage = 1 + (float)affixes.Where(a => a.Kind == AffixKind.Fury).Sum(a => a.DamagePercent) / 100f + effect("damage"),
             Modifiers = affixes.Any(a => a.Kind == AffixKind.Veteran) ? 1 : 0, Rating = rating, Rewards = rewards,
             RewardRarity = Math.Min(300, (int)Math.Round(Math.Max(0, quality - 1) * rarity * 100)), Elite = elite, Final = final, Currency = effect("currency") > 0,
-            EliteExtraStars = answers ? 1 : 0, SideReward = effect("extra") > 0 ? 1 : 0, Affixes = affixes, Waves = waves,
+            EliteExtraStars = eliteSpoils ? 1 : 0, SideReward = effect("extra") > 0 ? 1 : 0, Affixes = affixes, Waves = waves,
             BossLife = .65f + (champion is { Tier: > 0 } ? champion.Value / 100f : 0) }; int Value(AffixKind kind) => affixes.Where(a => a.Kind == kind).Sum(a => a.Value); }
 
     public static Encounter Begin(Encounter current, Plan plan, long opener, string[] guardians)
