@@ -211,7 +211,7 @@ namespace PovStrongboxes
         /// </summary>
         private static void Add(List<Node> list, string id, int angle, Node[] nodes)
         {
-            (int, int)[] offsets = { (132, 0), (216, -104), (325, -94), (360, 30), (229, 78), (340, 136) };
+            (int X, int Y)[] offsets = { (132, 0), (216, -104), (325, -94), (360, 30), (229, 78), (340, 136) };
             int[][] links = { new[] { 2, 5 }, new[] { 3 }, new[] { 4 }, new[] { 5, 6 }, new[] { 6 }, Array.Empty<int>() };
             double radians = Math.PI * angle / 180d;
             double cos = Math.Cos(radians);
@@ -224,8 +224,8 @@ namespace PovStrongboxes
                 node.Kind = index == 5 ? NodeKind.Keystone : index == 2 ? NodeKind.Notable : NodeKind.Small;
                 // Standard 2D rotation of the layout offset. At 45°, offset (132, 0) gives X = Y =
                 // round(132 · 0.7071) = 93.
-                node.X = (float)Math.Round(offsets[index].Item1 * cos - offsets[index].Item2 * sin);
-                node.Y = (float)Math.Round(offsets[index].Item1 * sin + offsets[index].Item2 * cos);
+                node.X = (float)Math.Round(offsets[index].X * cos - offsets[index].Y * sin);
+                node.Y = (float)Math.Round(offsets[index].X * sin + offsets[index].Y * cos);
                 node.Links = links[index].Select(link => id + link.ToString()).ToArray();
                 list.Add(node);
             }

@@ -51,7 +51,7 @@ internal static class SupplyLoot
     /// Built-in entries plus the "Biome@Prefab@MinLevel@WorldKey;..." additions, kept where the biome
     /// matches, the level is reached, the world key is set and the prefab is an allowed drop.
     /// </summary>
-    internal static (Entry, GameObject)[] Pool(Heightmap.Biome biome, int level, string additions)
+    internal static (Entry Entry, GameObject Prefab)[] Pool(Heightmap.Biome biome, int level, string additions)
     {
         var entries = new List<Entry>(BuiltIn);
         foreach (string row in (additions ?? "").Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
@@ -65,8 +65,8 @@ internal static class SupplyLoot
         return entries
             .Where(entry => entry.Biome == biome && entry.Level <= level
                 && (entry.WorldKey.Length == 0 || ZoneSystem.instance != null && ZoneSystem.instance.GetGlobalKey(entry.WorldKey)))
-            .Select(entry => (entry, ObjectDB.instance?.GetItemPrefab(entry.Id)))
-            .Where(row => AllowedPrefab(row.Item2))
+            .Select(entry => (Entry: entry, Prefab: ObjectDB.instance?.GetItemPrefab(entry.Id)))
+            .Where(row => AllowedPrefab(row.Prefab))
             .ToArray();
     }
 
