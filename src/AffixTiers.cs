@@ -60,7 +60,7 @@ public static class AffixTiers
         if (encounter.Level < UniqueLevel || chance == 0 || random.Next(100) >= chance) return;
         var award = random.Next(10) < 6 && extraWaveAllowed ? AffixKind.Conquest : AffixKind.Treasurer;
         // Keeps at most six affixes by dropping the last one before adding the award.
-        if (encounter.Affixes.Count == 6) encounter.Affixes.RemoveAt(encounter.Affixes.Count - 1);
+        if (encounter.Affixes.Count == Rules.MaxAffixes) encounter.Affixes.RemoveAt(encounter.Affixes.Count - 1);
         encounter.Affixes.Add(new Affix { Kind = award, Value = 1 });
     }
 }
@@ -91,7 +91,7 @@ public static class LootModel
         int floor = (int)Math.Floor(quantity);
         // Rounds up with chance equal to the fraction (6.15 becomes 7 with 15% chance), then
         // clamps to 1..18.
-        return Math.Max(1, Math.Min(18, floor + (random.NextDouble() < quantity - floor ? 1 : 0)));
+        return Math.Max(1, Math.Min(Rules.MaxRewards, floor + (random.NextDouble() < quantity - floor ? 1 : 0)));
     }
     public static int Draw(Random random, Encounter encounter, Func<Prize, bool> materialize)
     {

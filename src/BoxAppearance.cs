@@ -128,7 +128,7 @@ internal sealed class BoxAppearance : MonoBehaviour
     internal static void Play(string effect, string site, Vector3 position, IEnumerable<Vector3> defenders)
     {
         // If no loaded box matches the site, only the positional effects play.
-        var box = Boxes.Loaded.FirstOrDefault(candidate => candidate != null && candidate.Data?.GetString("povs.site", "") == site);
+        var box = Boxes.Loaded.FirstOrDefault(candidate => candidate != null && candidate.Data?.GetString(Boxes.SiteKey, "") == site);
         var appearance = box == null ? null : box.GetComponent<BoxAppearance>();
         // After the flash, "activate" falls through to the wave spawn effects. "unseal" and "open"
         // return early.

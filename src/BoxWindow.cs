@@ -142,7 +142,7 @@ internal sealed class BoxWindow
 
     private bool CanReach(Player player) =>
         player != null && box != null && box.Data != null &&
-        (player.transform.position - box.transform.position).sqrMagnitude <= 36f;
+        (player.transform.position - box.transform.position).sqrMagnitude <= Radius * Radius;
 
     internal void ActivationResult(string key, string wire)
     {
@@ -162,7 +162,7 @@ internal sealed class BoxWindow
     internal void LootResult(string key, string result)
     {
         // Only results for the site key of the box on display count.
-        if (box == null || box.Data?.GetString("povs.site", "") != key || root == null) return;
+        if (box == null || box.Data?.GetString(Boxes.SiteKey, "") != key || root == null) return;
         if (result == "released")
         {
             Close();
@@ -321,7 +321,7 @@ internal sealed class BoxWindow
         if (!CanReach(Player.m_localPlayer) || box is not { Data: { } d }) return;
         var state = Boxes.Read(d);
         if (state == null) return;
-        var key = d.GetString("povs.site", "");
+        var key = d.GetString(Boxes.SiteKey, "");
         // Only one activation at a time, and none while a rune request is pending.
         if (state.Phase == Phase.Sealed && !mod.RunePending && !activation.Waiting)
         {
@@ -390,7 +390,7 @@ internal sealed class BoxWindow
         bool own = state.Phase == Phase.Claimed;
         // Retry is offered only to the local player recorded as receiver, while the claim is still
         // marked pending.
-        bool retry = own && near && box != null && box.Data.GetBool("povs.claim.pending") &&
+        bool retry = own && near && box != null && box.Data.GetBool(Boxes.ClaimPending) &&
                      receiver == Player.m_localPlayer.GetPlayerID();
         activate!.interactable = (near && ((state.Phase == Phase.Sealed && !mod.RunePending && !activation.Waiting) ||
                                             state.Phase == Phase.Ready)) || retry;

@@ -81,7 +81,7 @@ namespace PovStrongboxes
                 int affixes = reader.ReadByte();
                 // Level must be at least 1 and LootCount 0..18. These are checked before any affix
                 // bytes are read.
-                if (affixes > 6 || !Enum.IsDefined(typeof(Phase), encounter.Phase) || !Enum.IsDefined(typeof(Grade), encounter.Grade) || !Enum.IsDefined(typeof(BoxType), encounter.Type) || encounter.Level < 1 || encounter.Revision < 0 || encounter.LootCount < 0 || encounter.LootCount > 18) return null;
+                if (affixes > Rules.MaxAffixes || !Enum.IsDefined(typeof(Phase), encounter.Phase) || !Enum.IsDefined(typeof(Grade), encounter.Grade) || !Enum.IsDefined(typeof(BoxType), encounter.Type) || encounter.Level < 1 || encounter.Revision < 0 || encounter.LootCount < 0 || encounter.LootCount > Rules.MaxRewards) return null;
                 for (int i = 0; i < affixes; i++)
                 {
                     AffixKind kind = (AffixKind)reader.ReadByte();
@@ -98,7 +98,7 @@ namespace PovStrongboxes
                     encounter.Affixes.Add(new Affix { Kind = kind, Value = value, Tier = tier, LegacyTier = legacyTier });
                 }
                 int guardians = reader.ReadByte();
-                if (guardians > 32) return null;
+                if (guardians > Rules.MaxGuardians) return null;
                 // ToArray forces the reads now, in order, before the next field.
                 encounter.Guardians = Enumerable.Range(0, guardians).Select(_ => reader.ReadString()).ToArray();
                 // Fields missing from older versions keep their defaults.
@@ -116,19 +116,19 @@ namespace PovStrongboxes
                     encounter.TrackParticipants = reader.ReadBoolean(); encounter.FixedDifficulty = reader.ReadBoolean();
                     int participants = reader.ReadByte();
                     // PartySize must be at most 4 and PartyRadius 0..150.
-                    if (encounter.PartySize > 4 || encounter.PartyRadius < 0 || encounter.PartyRadius > 150 || participants > 32) return null;
+                    if (encounter.PartySize > 4 || encounter.PartyRadius < 0 || encounter.PartyRadius > 150 || participants > Rules.MaxParticipants) return null;
                     // A zero or repeated participant rejects the whole record.
                     while (participants-- > 0) { long participant = reader.ReadInt64(); if (participant == 0 || encounter.Participants.Contains(participant)) return null; encounter.Participants.Add(participant); }
                 }
                 if (version >= 5)
                 {
                     int sizes = reader.ReadByte();
-                    if (sizes > 8) return null;
+                    if (sizes > Rules.MaxWaves) return null;
                     encounter.WaveSizes = Enumerable.Range(0, sizes).Select(_ => (int)reader.ReadByte()).ToArray();
                     encounter.BaseWaves = reader.ReadByte(); encounter.WaveDelaySeconds = reader.ReadByte(); encounter.NextWaveAt = reader.ReadInt64();
                     // With no wave sizes, the wave checks are skipped. Otherwise the size count
                     // must equal Waves, and Wave and BaseWaves must fall in 1..count.
-                    if (encounter.NextWaveAt < 0 || (sizes > 0 && (sizes != encounter.Waves || encounter.Wave < 1 || encounter.Wave > sizes || encounter.BaseWaves < 1 || encounter.BaseWaves > sizes || encounter.WaveDelaySeconds < 1 || encounter.WaveDelaySeconds > 30 || encounter.WaveSizes.Any(size => size < 1 || size > 32)))) return null;
+                    if (encounter.NextWaveAt < 0 || (sizes > 0 && (sizes != encounter.Waves || encounter.Wave < 1 || encounter.Wave > sizes || encounter.BaseWaves < 1 || encounter.BaseWaves > sizes || encounter.WaveDelaySeconds < 1 || encounter.WaveDelaySeconds > 30 || encounter.WaveSizes.Any(size => size < 1 || size > Rules.MaxGuardians)))) return null;
                 }
                 // Trailing bytes also reject the record.
                 return reader.BaseStream.Position == reader.BaseStream.Length ? encounter : null;

@@ -33,10 +33,10 @@ namespace PovStrongboxes
                     // Unread books count toward the displayed challenge total. For example, 6
                     // points and 2 unread books show min(9, 6 / 2 + 2) = 5.
                     int books = Boxes.Instance?.Books ?? 0;
-                    int challenges = Math.Min(9, (Boxes.Instance?.Points ?? 0) / 2 + books);
+                    int challenges = Math.Min(Journal.ChallengeCount, (Boxes.Instance?.Points ?? 0) / Journal.PointsPerBook + books);
                     if (!ru)
-                        return string.Format("Challenges {0}/{1} · unread books {2}", challenges, 9, books);
-                    return string.Format("Испытания {0}/{1} · книг к прочтению {2}", challenges, 9, books);
+                        return string.Format("Challenges {0}/{1} · unread books {2}", challenges, Journal.ChallengeCount, books);
+                    return string.Format("Испытания {0}/{1} · книг к прочтению {2}", challenges, Journal.ChallengeCount, books);
                 },
                 EffectDisplays = Displays(),
                 Nodes = Nodes
@@ -146,8 +146,8 @@ namespace PovStrongboxes
                 English = "Strongboxes",
                 Russian = "Стронгбоксы",
                 Kind = NodeKind.Central,
-                Description = string.Format("Complete challenges and read their books for {0} Atlas points each. {1} challenges, {2} points total. New milestones require 45, 60 and 90 victories.", 2, 9, Maximum),
-                RussianDescription = string.Format("Выполняй испытания и читай книги за {0} очка Атласа. Всего {1} испытаний и {2} очков. Новые вехи требуют 45, 60 и 90 побед.", 2, 9, Maximum),
+                Description = string.Format("Complete challenges and read their books for {0} Atlas points each. {1} challenges, {2} points total. New milestones require 45, 60 and 90 victories.", Journal.PointsPerBook, Journal.ChallengeCount, Maximum),
+                RussianDescription = string.Format("Выполняй испытания и читай книги за {0} очка Атласа. Всего {1} испытаний и {2} очков. Новые вехи требуют 45, 60 и 90 побед.", Journal.PointsPerBook, Journal.ChallengeCount, Maximum),
                 Links = new[] { "s1", "t1", "l1", "d1" }
             });
 

@@ -94,7 +94,7 @@ namespace PovStrongboxes
                 || Boxes.Delivered(target.Data, target.VisualState))
                 return;
             Bind(Player.m_localPlayer);
-            string site = target.Data.GetString("povs.site", "");
+            string site = target.Data.GetString(Boxes.SiteKey, "");
             Remember(site, target.transform.position);
         }
 
@@ -119,20 +119,19 @@ namespace PovStrongboxes
                 removed.Remove(key);
 
             Vector3 center = player.transform.position;
-            // The literal must match StrongboxAtlas.Id.
-            float radius = Rules.DiscoveryRadius(Atlas.Effect("povmodding.strongboxes", "search"));
+            float radius = Rules.DiscoveryRadius(Atlas.Effect(StrongboxAtlas.Id, "search"));
             foreach (StrongboxObject box in Boxes.Loaded)
             {
                 if (box == null || box.Data == null || box.VisualState == null)
                     continue;
-                string site = box.Data.GetString("povs.site", "");
+                string site = box.Data.GetString(Boxes.SiteKey, "");
                 if (Boxes.Delivered(box.Data, box.VisualState))
                     Forget(site);
                 else if (RangeSquared(center, box.transform.position) <= radius * radius)
                     Remember(site, box.transform.position);
             }
 
-            bool scouting = Atlas.Effect("povmodding.strongboxes", "scout") > 0f;
+            bool scouting = Atlas.Effect(StrongboxAtlas.Id, "scout") > 0f;
             // A scout request is sent every tick while the effect is active. Replies keep scouts
             // alive for only 4 seconds each, because Accept resets scoutingUntil.
             if (scouting)
@@ -163,8 +162,7 @@ namespace PovStrongboxes
             }
             foreach (KeyValuePair<string, Vector3> item in scouts)
             {
-                // 14400 is 120², the Far sight range.
-                if (!visible.Contains(item.Key) && RangeSquared(center, item.Value) <= 14400f && Draw(item.Key, item.Value))
+                if (!visible.Contains(item.Key) && RangeSquared(center, item.Value) <= Rules.FarSight * Rules.FarSight && Draw(item.Key, item.Value))
                     visible.Add(item.Key);
             }
             // Any pin not drawn this tick is removed, whether expired or out of scout range.
@@ -374,7 +372,7 @@ namespace PovStrongboxes
                 string[] parts = entry.Split('|');
                 if (parts.Length != 3 && parts.Length != 4)
                     continue;
-                if (parts[0].Length == 0 || parts[0].Length > 40
+                if (parts[0].Length == 0 || parts[0].Length > Rules.SiteIdLimit
                     || !float.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out float x)
                     || !float.TryParse(parts[2], NumberStyles.Float, CultureInfo.InvariantCulture, out float z)
                     || float.IsNaN(x) || float.IsNaN(z) || Math.Abs(x) > 16000f || Math.Abs(z) > 16000f)

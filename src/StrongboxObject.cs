@@ -17,7 +17,7 @@ public sealed class StrongboxObject : MonoBehaviour, Hoverable, Interactable
     {
         get
         {
-            string payload = Data?.GetString("povs.state.v1", "");
+            string payload = Data?.GetString(Boxes.StateKey, "");
             if (visualPayload != payload)
             {
                 visualPayload = payload;
