@@ -96,7 +96,7 @@ namespace PovStrongboxes
             // A claimed box resets only while its claim is pending. A preserved legacy reward
             // blocks the reset outside the fight phase only.
             return !preservedLegacyReward && (phase == Phase.Ready || (phase == Phase.Claimed && claimPending))
-                ? now - lastVisit >= rewardSeconds : false;
+                && now - lastVisit >= rewardSeconds;
         }
 
         public static long Deadline(long start, long duration) => start + duration;

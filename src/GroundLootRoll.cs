@@ -37,7 +37,7 @@ namespace PovStrongboxes {
       // on first use of this class rather than mid-roll.
       MethodInfo m = type.GetMethod(method, BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)
         ?? throw new MissingMethodException(type.FullName, method);
-      return (T)(object)m.CreateDelegate(typeof(T));
+      return (T)m.CreateDelegate(typeof(T));
     }
 
     internal static List<ItemDrop.ItemData> Roll(Valheiman.Api.LootRequest request, Heightmap.Biome biome) {
@@ -105,9 +105,7 @@ namespace PovStrongboxes {
         if (category == Prize.Gems) reward.Stack = 1;
         // Next(8, 17) yields 8 to 16 coins, because the upper bound is exclusive.
         if (category == Prize.Coins) reward.Stack = itemRandom.Next(8, 17);
-        LootDrops.Context context = ctx;
-        List<LootDrops.Reward> one = new List<LootDrops.Reward> { reward };
-        List<ItemDrop.ItemData> materialized = LootDrops.Materialize(context, one, itemRandom);
+        List<ItemDrop.ItemData> materialized = LootDrops.Materialize(ctx, new List<LootDrops.Reward> { reward }, itemRandom);
         Unfiltered(materialized);
         materialized.RemoveAll(item => !ValidReward(item));
         if (materialized.Count == 0) return false;

@@ -393,7 +393,7 @@ namespace PovStrongboxes
             private static void Postfix(Minimap __instance)
             {
                 StrongboxMap boxMap = Boxes.Instance?.BoxMap;
-                if ((boxMap != null ? boxMap.map : null) != __instance)
+                if (boxMap?.map != __instance)
                     return;
                 foreach (Minimap.PinData pin in boxMap.pins.Values)
                     UpdateLabel(pin, __instance);
