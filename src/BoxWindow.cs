@@ -425,7 +425,7 @@ internal sealed class BoxWindow
         new Color32(255, 207, 97, 255), new Color32(255, 154, 80, 255),
     };
     /// <summary>
-    /// These name arrays are indexed by enum value and must follow the order of Type, Grade and
+    /// These name arrays are indexed by enum value and must follow the order of BoxType, Grade and
     /// AffixKind.
     /// </summary>
     private static readonly string[] KindsEn =

@@ -306,7 +306,7 @@ public static partial class Rules
     public static bool Refresh(Encounter state)
     {
         if (!WaveCleared(state) || state.Wave < state.Waves) return false;
-        // After the last wave, the box returns to Ready so Release can claim it.
+        // After the last wave, the box becomes Ready so Release can claim it.
         state.Phase = Phase.Ready; state.Revision++;
         return true;
     }
