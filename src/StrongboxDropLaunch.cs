@@ -8,7 +8,7 @@ namespace PovStrongboxes
         /// <summary>
         /// Until holds a ZNet time in ticks, and 0 means no launch is pending.
         /// </summary>
-        internal const string Vector = "povs.drop.velocity", Until = "povs.drop.launch-until";
+        internal const string Velocity = "povs.drop.velocity", Until = "povs.drop.launch-until";
         [HarmonyPatch(typeof(ItemDrop), "Awake")]
         private static class Attach
         {
@@ -44,7 +44,7 @@ namespace PovStrongboxes
                 // Past the deadline, no impulse is applied, but the flag is still cleared.
                 // VelocityChange ignores mass, so every drop gets the same speed.
                 if (ZNet.instance != null && zdo.GetLong(Until, 0) >= ZNet.instance.GetTime().Ticks)
-                    body.AddForce(zdo.GetVec3(Vector, Vector3.zero), ForceMode.VelocityChange);
+                    body.AddForce(zdo.GetVec3(Velocity, Vector3.zero), ForceMode.VelocityChange);
             }
             // Clearing the shared flag stops a relaunch on reload and lets other peers' components
             // remove themselves.
